@@ -9,6 +9,7 @@ using System.Reflection;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
+using static System.FormattableString;
 
 namespace BepInEx
 {
@@ -119,8 +120,6 @@ namespace BepInEx.Configuration
                 writer.WriteLine();
             }
         }
-
-        private static string Invariant(FormattableString text) => FormattableString.Invariant(text);
     }
 
     public abstract class ConfigEntryBase

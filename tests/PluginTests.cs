@@ -107,15 +107,18 @@ public class PluginTests
     public void GuardBreakStillBlocksOnlyWithTheSetting()
     {
         var setting = Entry<bool>("1 - Guard break", "Guard break still blocks");
-        foreach (bool on in new[] { true, false })
+        try
         {
-            setting.Value = on;
-            var player = Holding<Player>(1.5f, 1f, power: 20f);
-            player.Damage(Hit(60f));
-            Assert.True(player.m_guardBroken);
-            Assert.Equal(on ? 60f : 40f, player.m_health);
+            foreach (bool on in new[] { true, false })
+            {
+                setting.Value = on;
+                var player = Holding<Player>(1.5f, 1f, power: 20f);
+                player.Damage(Hit(60f));
+                Assert.True(player.m_guardBroken);
+                Assert.Equal(on ? 60f : 40f, player.m_health);
+            }
         }
-        setting.Value = true;
+        finally { setting.Value = true; }
     }
 
     [Fact]
