@@ -102,7 +102,7 @@ namespace NorteNia
                 postfix: Hm(nameof(StaminaPostfix)));
 
             // escala o stagger que o hit bloqueado aplica ao jogador
-            harmony.Patch(AccessTools.Method(typeof(Character), "AddStaggerDamage"),
+            harmony.Patch(addStagger,
                 prefix: Hm(nameof(DamageStaggerPrefix)));
         }
 
@@ -180,7 +180,7 @@ namespace NorteNia
         private static IEnumerable<CodeInstruction> BlockTranspiler(IEnumerable<CodeInstruction> instructions)
         {
             var code = new List<CodeInstruction>(instructions);
-            MethodInfo original = AccessTools.Method(typeof(Character), "AddStaggerDamage");
+            MethodInfo original = AccessTools.Method(typeof(Character), "AddStaggerDamage", new Type[] { typeof(float), typeof(Vector3), typeof(HitData) });
 
             int idx = code.FindIndex(ci => ci.Calls(original));
             // Both replacements depend on the stagger call's result being stored straight into a

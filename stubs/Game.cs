@@ -54,6 +54,12 @@ public class Character : MonoBehaviour
         return true;
     }
 
+    /// <summary>The overload for stagger that comes with no hit.</summary>
+    protected bool AddStaggerDamage(float damage, Vector3 forceDirection)
+    {
+        return AddStaggerDamage(damage, forceDirection, null);
+    }
+
     protected virtual bool BlockAttack(HitData hit, Character attacker)
     {
         return false;

@@ -8,6 +8,7 @@ using BepInEx.Configuration;
 using HarmonyLib;
 using Jotunn.Utils;
 using NorteNia;
+using UnityEngine;
 using Xunit;
 
 // One class, so its tests share the loaded plug-in and run one after another.
@@ -69,7 +70,7 @@ public class PluginTests
         Assert.All(new[] { block.Prefixes, block.Postfixes, block.Transpilers, block.Finalizers },
             p => Assert.Equal(Plugin.Guid, Assert.Single(p).owner));
         Assert.Single(Harmony.GetPatchInfo(AccessTools.Method(typeof(SEMan), "ModifyBlockStaminaUsage")).Postfixes);
-        Assert.Single(Harmony.GetPatchInfo(AccessTools.Method(typeof(Character), "AddStaggerDamage")).Prefixes);
+        Assert.Single(Harmony.GetPatchInfo(AccessTools.Method(typeof(Character), "AddStaggerDamage", new[] { typeof(float), typeof(Vector3), typeof(HitData) })).Prefixes);
     }
 
     [Fact]
@@ -176,7 +177,7 @@ public class PluginTests
 
         var noTest = new List<CodeInstruction>
         {
-            new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(Character), "AddStaggerDamage")),
+            new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(Character), "AddStaggerDamage", new[] { typeof(float), typeof(Vector3), typeof(HitData) })),
             new CodeInstruction(OpCodes.Stloc_0), new CodeInstruction(OpCodes.Ldloc_0), new CodeInstruction(OpCodes.Ret),
         };
         (result, log) = Transpile(noTest);
