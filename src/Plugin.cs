@@ -8,7 +8,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Utils;
 using UnityEngine;
-using NorteNia;
 
 namespace NorteNia
 {
