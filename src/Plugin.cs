@@ -249,13 +249,12 @@ namespace NorteNia
         // guarda o hit bloqueado com escudo
         private static void BlockPostfix(HitData hit, bool __result, Ctx __state)
         {
-            var ctx = __state;
-            if (ctx != null && ctx.Applies && __result)
+            if (__state != null && __state.Applies && __result)
             {
                 // The reference is kept until the next successful shield block replaces it.
                 // DamageStaggerPrefix matches on this exact object.
                 lastBlockedHit = hit;
-                lastBlockedKind = ctx.Kind;
+                lastBlockedKind = __state.Kind;
             }
         }
 
